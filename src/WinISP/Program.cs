@@ -15,10 +15,12 @@ namespace WinISP
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.ApplicationExit += Application_ApplicationExit;
+            InitWinIO();
             Application.Run(new frmISP());
         }
         static void Application_ApplicationExit(object sender, EventArgs e)//应用程序退出
         {
+            ExitWinIO();
         }
         static void ExitWinIO()
         {
