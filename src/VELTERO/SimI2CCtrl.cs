@@ -69,6 +69,7 @@ namespace VELTERO
         public bool I2C_Start()
         {
             SDA = Levels.High;
+            SCL = Levels.High;
             if (SCL == Levels.Low || SDA == Levels.Low)
                 return false;
 
