@@ -39,7 +39,7 @@ static int64_t counter;
 /* ---- SPI flash ---- */
 static uint8_t flash[16 << 20];
 static uint32_t flashSize = 2 << 20;
-static uint8_t jedec[3] = { 0xC2, 0x20, 0x15 };
+static uint8_t jedec[3];
 static uint8_t status = 0x3C;           /* BP0..BP3 set at power-up */
 static int busyReads;                   /* status reads that still report busy */
 static int cs;                          /* chip select held */
@@ -126,7 +126,7 @@ static uint8_t wbuf[300];
 static uint32_t wlen;                   /* bytes written to the device in this segment */
 static uint16_t dbgAddr;
 static uint8_t dbgRegs[0x10000];
-static uint8_t fwMajor = 1, fwMinor = 5;
+static uint8_t fwMajor, fwMinor;
 static uint8_t edid[256 + 32];
 static uint8_t edidIdx;
 static uint8_t reply[16];
@@ -481,19 +481,17 @@ int InitializeWinIo(void)
     const char *id = getenv("WINISP_FLASH_ID"), *ver = getenv("WINISP_FW_VERSION");
     unsigned long v;
     unsigned major, minor;
-    if (id != NULL && *id)
-    {
-        v = strtoul(id, NULL, 16);
-        jedec[0] = (uint8_t)(v >> 16);
-        jedec[1] = (uint8_t)(v >> 8);
-        jedec[2] = (uint8_t)v;
-    }
+    if (id == NULL || !*id)
+        id = "C22015";
+    v = strtoul(id, NULL, 16);
+    jedec[0] = (uint8_t)(v >> 16);
+    jedec[1] = (uint8_t)(v >> 8);
+    jedec[2] = (uint8_t)v;
     flashSize = jedec[2] >= 10 && jedec[2] <= 24 ? 1u << jedec[2] : sizeof flash;
-    if (ver != NULL && sscanf(ver, "%u.%u", &major, &minor) == 2)
-    {
-        fwMajor = (uint8_t)major;
-        fwMinor = (uint8_t)minor;
-    }
+    if (ver == NULL || sscanf(ver, "%u.%u", &major, &minor) != 2)
+        major = 1, minor = 5;
+    fwMajor = (uint8_t)major;
+    fwMinor = (uint8_t)minor;
     update();
     return 1;
 }
