@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using VELTERO;
+using Xunit;
+
+namespace WinISP.Tests
+{
+    /// <summary>
+    /// One test a job (J2–J11), through the main window where it has the job's button
+    /// </summary>
+    public class JobTests : IDisposable
+    {
+        private readonly frmISP _form = Board.Open();
+
+        public void Dispose()
+        {
+            _form.Dispose();
+        }
+
+        [Fact]
+        public void J2_Connect_enters_ISP_mode_and_names_the_flash()
+        {
+            Board.Click(_form, "btnConnect");
+            Assert.Equal("Flash: MX25L1606E, 2048 KB", Board.Get<Label>(_form, "lblFlash").Text);
+        }
+
+        [Fact]
+        public void J3_Erase_leaves_the_files_range_blank()
+        {
+            Board.Prepare(_form, Board.FirmwareFile(10000, 3), true);
+            Assert.Equal("Erase flash procedure is Done.", Board.Click(_form, "btnErase"));
+            Assert.True(ISPCtrl.ISP_Verify(null));
+        }
+
+        [Fact]
+        public void J4_Blank_check_passes_on_an_erased_range_and_fails_on_a_programmed_one()
+        {
+            Board.Prepare(_form, Board.FirmwareFile(10000, 4), false);
+            Assert.Equal("Blank check procedure is done.", Board.Click(_form, "btnBlank"));
+            Board.Click(_form, "btnProgram");
+            Assert.Equal("Blank check procedure is fail.", Board.Click(_form, "btnBlank"));
+        }
+
+        [Fact]
+        public void J5_Program_writes_the_file()
+        {
+            string file = Board.FirmwareFile(10000, 5);
+            Board.Prepare(_form, file, false);
+            Assert.Equal("Update firmware procedure is done.", Board.Click(_form, "btnProgram"));
+            Assert.True(ISPCtrl.ISP_Verify(ISPCtrl.InitBinaryFile(file)));
+        }
+
+        [Fact]
+        public void J6_Verify_passes_on_the_programmed_file_and_fails_on_another()
+        {
+            string file = Board.FirmwareFile(10000, 6);
+            Board.Prepare(_form, file, true);
+            Assert.Equal("Verification procedure is done.", Board.Click(_form, "btnVerify"));
+
+            Board.Get<TextBox>(_form, "txtFile").Text = Board.FirmwareFile(10000, 7);
+            Assert.Equal("Verification procedure is fail.", Board.Click(_form, "btnVerify"));
+        }
+
+        [Fact]
+        public void J7_Read_returns_what_was_programmed()
+        {
+            string file = Board.FirmwareFile(10000, 8);
+            Board.Prepare(_form, file, true);
+            byte[] buf = new byte[2 * 1024 * 1024];
+            Assert.True(ISPCtrl.ISP_Uplad(buf));
+            Assert.Equal(File.ReadAllBytes(file).Take(10000), buf.Take(10000));
+        }
+
+        [Fact]
+        public void J8_Exit_ISP_leaves_ISP_and_debug_mode()
+        {
+            Board.Get<CheckBox>(_form, "chkDisableWP").Checked = true;
+            Board.Click(_form, "btnConnect");
+            Assert.Equal(0x53, VelteroDebugCmd.ReadReg(0xC0, 0xC1));
+
+            Assert.Equal("ISP mode left.", Board.Click(_form, "btnExitISP"));
+            Assert.Equal(0xff, ISPCtrl.SPI_Read_ID());
+            Assert.Equal(0xFF, VelteroDebugCmd.ReadReg(0xC0, 0xC1));
+        }
+
+        [Fact]
+        public void J9_FW_Version_is_read_over_DDC_CI_and_empty_while_the_firmware_is_halted()
+        {
+            Board.Click(_form, "btnExitISP");
+            Assert.Equal("FW version: 1.05", Board.Click(_form, "btnFWVersion"));
+
+            Board.Click(_form, "btnConnect");
+            Assert.Equal("FW version: no answer", Board.Click(_form, "btnFWVersion"));
+            Assert.Equal("", VelteroDebugCmd.DDC_FWVersion());
+        }
+
+        [Fact]
+        public void J10_Write_EDID_succeeds_when_the_firmware_answers()
+        {
+            byte[] edid = new byte[128];
+            new Random(10).NextBytes(edid);
+            ISPCtrl.ISP_Exit();
+            Assert.True(VelteroDebugCmd.DDC_WriteEDID(edid));
+
+            Board.Click(_form, "btnConnect");
+            Assert.False(VelteroDebugCmd.DDC_WriteEDID(edid));
+        }
+
+        [Fact]
+        public void J11_SMBus_writes_reach_the_slave_and_fail_where_none_answers()
+        {
+            SMBUSCtrl.SetBaseAddr = 0xFED80A00;
+            Assert.True(SMBUSCtrl.WriteData(0xB2, new byte[] { (byte)'S', (byte)'E', (byte)'R', (byte)'D', (byte)'B' }));
+            Assert.True(SMBUSCtrl.WriteData(0xB2, new byte[] { 0x10, 0x00, 0x40, 0x5A }));
+            Assert.Equal(0x5A, VelteroDebugCmd.ReadReg(0x00, 0x40));
+            Assert.True(SMBUSCtrl.WriteData(0xB2));
+            Assert.True(SMBUSCtrl.WriteData(0xB2, 0x37));
+            Assert.True(SMBUSCtrl.WriteData(0xB2, 0x35, 0x00));
+            Assert.True(SMBUSCtrl.WriteData(0xB2, 0x10, 0x00, 0x40));
+
+            Assert.False(SMBUSCtrl.WriteData(0x50, 0x01));
+        }
+    }
+
+    /// <summary>
+    /// J1: the program as started, from Main to exit
+    /// </summary>
+    public class StartTests
+    {
+        [Fact]
+        public void J1_Start_opens_the_window_with_the_driver_files_and_exit_removes_them()
+        {
+            string[] files = { "WinIo32.dll", "WinIo32.sys", "WinIo64.dll", "WinIo64.sys" };
+            bool isOpenWithFiles = false;
+            EventHandler idle = null;
+            idle = (sender, e) =>
+            {
+                Application.Idle -= idle;
+                Form form = Application.OpenForms.OfType<frmISP>().Single();
+                isOpenWithFiles = form.Visible && files.All(File.Exists);
+                form.Close();
+            };
+            Application.Idle += idle;
+
+            typeof(frmISP).Assembly.EntryPoint.Invoke(null, null);
+
+            Assert.True(isOpenWithFiles);
+            Assert.DoesNotContain(files, File.Exists);
+        }
+    }
+}
