@@ -856,6 +856,8 @@ namespace VELTERO
                         }
                     }
                 }
+                if (isVerifyFail)
+                    i2c_ReceiveByte(false);     //end the read with a NAK, or the slave holds SDA through the stop
                 i2c_Stop();
                 ISP_EndCmd();
 

@@ -35,9 +35,15 @@ namespace WinISP.Tests
         }
 
         [Fact]
-        public void J4_Blank_check_passes_on_an_erased_range_and_fails_on_a_programmed_one()
+        public void J4_Blank_check_fails_before_Erase_passes_after_it_and_fails_on_a_programmed_range()
         {
-            Board.Prepare(_form, Board.FirmwareFile(10000, 4), false);
+            // 100000 is written by no other test: it holds the stand-in's power-up zeros
+            Board.Get<TextBox>(_form, "txtStartAddr").Text = "100000";
+            Board.Get<TextBox>(_form, "txtFile").Text = Board.FirmwareFile(10000, 4);
+            Board.Click(_form, "btnConnect");
+            ISPCtrl.ISP_WriteStatus(0x3C);      // block-protected, as the flash powers up
+            Assert.Equal("Blank check procedure is fail.", Board.Click(_form, "btnBlank"));
+            Assert.Equal("Erase flash procedure is Done.", Board.Click(_form, "btnErase"));
             Assert.Equal("Blank check procedure is done.", Board.Click(_form, "btnBlank"));
             Board.Click(_form, "btnProgram");
             Assert.Equal("Blank check procedure is fail.", Board.Click(_form, "btnBlank"));
