@@ -24,11 +24,20 @@ namespace WinISP
         public frmISP()
         {
             InitializeComponent();
+            EnableFlashJobs(false);
 
             SimI2CCtrl i2cCtrl = new SimI2CCtrl(new GPIOCtrl(_sdaRegAddr), new GPIOCtrl(_sclRegAddr));
             ISPCtrl.InitI2CCtrl(i2cCtrl);
             VelteroDebugCmd.InitI2CCtrl(i2cCtrl);
             ISPCtrl.Install(ReportProgress);
+        }
+
+        /// <summary>
+        /// 操作Flash的按钮只在Connect找到Flash后可用
+        /// </summary>
+        private void EnableFlashJobs(bool isEnabled)
+        {
+            btnErase.Enabled = btnBlank.Enabled = btnProgram.Enabled = btnVerify.Enabled = btnRead.Enabled = isEnabled;
         }
 
         /// <summary>
@@ -88,9 +97,11 @@ namespace WinISP
 
             if (ISPCtrl.SPI_Read_ID() == 0xff)
             {
+                EnableFlashJobs(false);
                 lblFlash.Text = "Flash: not found";
                 return;
             }
+            EnableFlashJobs(true);
             lblFlash.Text = string.Format("Flash: {0}, {1} KB", ISPCtrl.Flash.Name, ISPCtrl.Flash.DeviceSize / 1024);
         }
 
@@ -147,6 +158,7 @@ namespace WinISP
                 VelteroDebugCmd.ExitDebugMode();
                 _isDebugMode = false;
             }
+            EnableFlashJobs(false);
             lblFlash.Text = "Flash: -";
             lblStatus.Text = "ISP mode left.";
         }

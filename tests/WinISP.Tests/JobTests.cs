@@ -20,8 +20,13 @@ namespace WinISP.Tests
         }
 
         [Fact]
-        public void J2_Connect_enters_ISP_mode_and_names_the_flash()
+        public void J2_Connect_enters_ISP_mode_and_names_the_flash_and_the_flash_jobs_wait_for_it()
         {
+            Board.Get<TextBox>(_form, "txtFile").Text = Board.FirmwareFile(10000, 2);
+            foreach (string button in new[] { "btnErase", "btnBlank", "btnProgram", "btnVerify" })
+                Assert.Equal("Ready.", Board.Click(_form, button));
+            Assert.False(Board.Get<Button>(_form, "btnRead").Enabled);
+
             Board.Click(_form, "btnConnect");
             Assert.Equal("Flash: MX25L1606E, 2048 KB", Board.Get<Label>(_form, "lblFlash").Text);
         }
@@ -87,6 +92,7 @@ namespace WinISP.Tests
             Assert.Equal(0x53, VelteroDebugCmd.ReadReg(0xC0, 0xC1));
 
             Assert.Equal("ISP mode left.", Board.Click(_form, "btnExitISP"));
+            Assert.Equal("ISP mode left.", Board.Click(_form, "btnErase"));
             Assert.Equal(0xff, ISPCtrl.SPI_Read_ID());
             Assert.Equal(0xFF, VelteroDebugCmd.ReadReg(0xC0, 0xC1));
         }
