@@ -734,7 +734,7 @@ namespace VELTERO
 
             while (cnt < _progSize)
             {
-                if ((_progSize - cnt) >= _blockSize)
+                if ((_progSize - cnt) >= _blockSize && ((cnt + _progStartAddr) & (_blockSize - 1)) == 0)
                 {
                     eraseCmd = _blockEraseCmd;
                     eraseSize = _blockSize;

@@ -32,9 +32,15 @@ namespace WinISP.Tests
         }
 
         [Fact]
-        public void J3_Erase_leaves_the_files_range_blank()
+        public void J3_Erase_leaves_the_files_range_blank_also_from_a_start_inside_a_64_KiB_block()
         {
             Board.Prepare(_form, Board.FirmwareFile(10000, 3), true);
+            Assert.Equal("Erase flash procedure is Done.", Board.Click(_form, "btnErase"));
+            Assert.True(ISPCtrl.ISP_Verify(null));
+
+            // 181000-192FFF holds the stand-in's power-up zeros
+            Board.Get<TextBox>(_form, "txtStartAddr").Text = "181000";
+            Board.Get<TextBox>(_form, "txtFile").Text = Board.FirmwareFile(70000, 9);
             Assert.Equal("Erase flash procedure is Done.", Board.Click(_form, "btnErase"));
             Assert.True(ISPCtrl.ISP_Verify(null));
         }
