@@ -937,7 +937,7 @@ namespace VELTERO
             //'clear
             UInt32 len = 0;
 
-            using (BinaryReader br = new BinaryReader(File.Open(filepath, FileMode.Open)))
+            using (BinaryReader br = new BinaryReader(File.Open(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 pBuf = br.ReadBytes((int)br.BaseStream.Length);
             }

@@ -61,12 +61,15 @@ namespace WinISP.Tests
         }
 
         [Fact]
-        public void J5_Program_writes_the_file()
+        public void J5_Program_writes_the_file_also_while_another_program_has_it_open()
         {
             string file = Board.FirmwareFile(10000, 5);
-            Board.Prepare(_form, file, false);
-            Assert.Equal("Update firmware procedure is done.", Board.Click(_form, "btnProgram"));
-            Assert.True(ISPCtrl.ISP_Verify(ISPCtrl.InitBinaryFile(file)));
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            {
+                Board.Prepare(_form, file, false);
+                Assert.Equal("Update firmware procedure is done.", Board.Click(_form, "btnProgram"));
+                Assert.True(ISPCtrl.ISP_Verify(ISPCtrl.InitBinaryFile(file)));
+            }
         }
 
         [Fact]
