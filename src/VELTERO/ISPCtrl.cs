@@ -770,7 +770,7 @@ namespace VELTERO
 
         public static bool ISP_Uplad(byte[] pBuf)
         {
-            int newProgSize = 2 * 1024 * 1024;
+            int newProgSize = pBuf.Length;
             byte[] data = new byte[] { _wrCmd, _verfiyCmd, 0, 0, 0 };
             //when end of read burst, must write 0xff, or it will trigger next read byte.
             byte rdByte = 0x00;

@@ -14,7 +14,6 @@ namespace WinISP
     {
         private const uint _sdaRegAddr = 0xFED81550;
         private const uint _sclRegAddr = 0xFED8154C;
-        private const int _flashReadSize = 2 * 1024 * 1024;
 
         /// <summary>
         /// 连接时是否进入了Debug模式
@@ -136,7 +135,8 @@ namespace WinISP
 
         private void btnRead_Click(object sender, EventArgs e)
         {
-            byte[] buf = new byte[_flashReadSize];
+            byte[] buf = new byte[ISPCtrl.Flash.DeviceSize];
+            ISPCtrl.SetStartAddress(0);
             ISPCtrl.ISP_Uplad(buf);
 
             using (SaveFileDialog dlg = new SaveFileDialog())

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -45,6 +46,24 @@ namespace WinISP.Tests
         {
             Get<Button>(form, button).PerformClick();
             return Get<Label>(form, "lblStatus").Text;
+        }
+
+        /// <summary>
+        /// Answers the next save dialog with path, as a user types it and clicks Save
+        /// </summary>
+        public static void SaveAs(string path)
+        {
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.OfType<Form>().LastOrDefault(form => form.Modal);
+                if (dialog == null)
+                    return;
+                timer.Dispose();
+                dialog.Controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                dialog.Controls.OfType<Button>().First(button => button.Text == "Save").PerformClick();
+            };
+            timer.Start();
         }
 
         /// <summary>

@@ -84,13 +84,31 @@ namespace WinISP.Tests
         }
 
         [Fact]
-        public void J7_Read_returns_what_was_programmed()
+        public void J7_Read_saves_the_whole_flash_from_address_0()
         {
-            string file = Board.FirmwareFile(10000, 8);
-            Board.Prepare(_form, file, true);
-            byte[] buf = new byte[2 * 1024 * 1024];
-            Assert.True(ISPCtrl.ISP_Uplad(buf));
-            Assert.Equal(File.ReadAllBytes(file).Take(10000), buf.Take(10000));
+            // a 4 MiB flash, the file programmed at its end
+            Environment.SetEnvironmentVariable("WINISP_FLASH_ID", "C84016");
+            try
+            {
+                Board.CallProgram("InitWinIO");
+                string file = Board.FirmwareFile(10000, 8);
+                Board.Get<TextBox>(_form, "txtStartAddr").Text = "3FC000";
+                Board.Prepare(_form, file, true);
+
+                // a folder of its own, which the dialog opens next time: Mono's dialog can hang closing over images
+                string dump = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "winisp-read")).FullName, "flash.bin");
+                File.Delete(dump);      // or the dialog asks before overwriting it
+                Board.SaveAs(dump);
+                Assert.Equal("Saved to " + dump, Board.Click(_form, "btnRead"));
+                byte[] flash = File.ReadAllBytes(dump);
+                Assert.Equal(4 * 1024 * 1024, flash.Length);
+                Assert.Equal(File.ReadAllBytes(file).Take(10000), flash.Skip(0x3FC000).Take(10000));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINISP_FLASH_ID", null);
+                Board.CallProgram("InitWinIO");
+            }
         }
 
         [Fact]
