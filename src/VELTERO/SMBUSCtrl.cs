@@ -170,7 +170,7 @@ namespace VELTERO
                 VELTERO.WinIOLib.DelayUs();
             }
 
-            return IsBusy;
+            return IsFinishLastCmd;
         }
 
 
@@ -226,7 +226,7 @@ namespace VELTERO
             SlvReg = val;
             CtrlReg = 0x40;
 
-            if (IsFinishLastCmd)
+            if (CheckFinish(20))
             {
                 SetByteDoneStatus();
                 return true;
@@ -249,7 +249,7 @@ namespace VELTERO
             CmdReg = val;
             CtrlReg = 0x45;
 
-            if (IsFinishLastCmd)
+            if (CheckFinish(20))
             {
                 SetByteDoneStatus();
                 return true;
@@ -268,7 +268,7 @@ namespace VELTERO
             Data0Reg = val;
             CtrlReg = 0x49;
 
-            if (IsFinishLastCmd)
+            if (CheckFinish(20))
             {
                 SetByteDoneStatus();
                 return true;
@@ -285,7 +285,7 @@ namespace VELTERO
             Data1Reg = val1;
             CtrlReg = 0x4D;
 
-            if (IsFinishLastCmd)
+            if (CheckFinish(20))
             {
                 SetByteDoneStatus();
                 return true;

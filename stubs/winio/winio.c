@@ -396,7 +396,8 @@ static void gpio_update(void)
 }
 
 /* ---- the SMBus controller: status 0, control 2, command 3, address 4, data0 5, data1 6, block 7 ---- */
-static int smbusBlock;
+static int smbusBlock, smbusResult;
+static int64_t smbusDoneAt;
 
 static void smbus_update(void)
 {
@@ -426,7 +427,14 @@ static void smbus_update(void)
             break;
         }
         bus_stop();
-        r[0] |= ok ? 0x02 : 0x04;
+        /* done, or device error, once the transaction's bus time is over: 9 bits of 10 us a byte */
+        smbusResult = ok ? 0x02 : 0x04;
+        smbusDoneAt = counter + 90 * (((r[2] >> 2) & 7) + 1);
+    }
+    else if (smbusResult && counter >= smbusDoneAt)
+    {
+        r[0] |= smbusResult;
+        smbusResult = 0;
     }
     else if (smbusBlock)
     {
