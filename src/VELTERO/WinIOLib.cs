@@ -114,6 +114,7 @@ namespace VELTERO
                 WinIOLib.FreeLibrary(WinIOLib._hMod);
                 _IsInit = false;
                 _hMod = IntPtr.Zero;
+                _lastAddr = 0x00;
             }
         }
 
