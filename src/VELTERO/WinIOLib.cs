@@ -31,7 +31,7 @@ namespace VELTERO
 
         private static IntPtr _hMod;
 
-        private static WinIOLib.GetPhyAddrType _GetPhyAddrType;
+        private static WinIOLib.GetPhyAddrType _getPhyAddr;
 
         private unsafe static byte* _pAddr;
 
@@ -74,11 +74,11 @@ namespace VELTERO
 
             try
             {
-                IntPtr addr1 = WinIOLib.GetProcAddress(WinIOLib._hMod, "InitializeWinIo");
-                if (addr1 != IntPtr.Zero)
+                IntPtr procAddr = WinIOLib.GetProcAddress(WinIOLib._hMod, "InitializeWinIo");
+                if (procAddr != IntPtr.Zero)
                 {
-                    WinIOLib.InitializeWinIoType ft1 = (WinIOLib.InitializeWinIoType)Marshal.GetDelegateForFunctionPointer(addr1, typeof(WinIOLib.InitializeWinIoType));
-                    if (!ft1())
+                    WinIOLib.InitializeWinIoType initializeWinIo = (WinIOLib.InitializeWinIoType)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(WinIOLib.InitializeWinIoType));
+                    if (!initializeWinIo())
                     {
                         _lastErrCode |= 0x2;
                         MessageBox.Show("Error returned from InitializeWinIo.\nMake sure you are running with administrative privileges and that the WinIo library files are located in the same directory as your executable file.", "DumpPhys", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -86,7 +86,7 @@ namespace VELTERO
                         WinIOLib._IsInit = false;
                         return false;
                     }
-                    WinIOLib._GetPhyAddrType = (WinIOLib.GetPhyAddrType)Marshal.GetDelegateForFunctionPointer(WinIOLib.GetProcAddress(WinIOLib._hMod, "GetPhyAddr"), typeof(WinIOLib.GetPhyAddrType));
+                    WinIOLib._getPhyAddr = (WinIOLib.GetPhyAddrType)Marshal.GetDelegateForFunctionPointer(WinIOLib.GetProcAddress(WinIOLib._hMod, "GetPhyAddr"), typeof(WinIOLib.GetPhyAddrType));
                 }
                 WinIOLib._IsInit = true;
             }
@@ -106,11 +106,11 @@ namespace VELTERO
             if (!Init())
                 return;
 
-            IntPtr addr1 = WinIOLib.GetProcAddress(WinIOLib._hMod, "ShutdownWinIo");
-            if (addr1 != IntPtr.Zero)
+            IntPtr procAddr = WinIOLib.GetProcAddress(WinIOLib._hMod, "ShutdownWinIo");
+            if (procAddr != IntPtr.Zero)
             {
-                WinIOLib.ShutdownWinIoType ft1 = (WinIOLib.ShutdownWinIoType)Marshal.GetDelegateForFunctionPointer(addr1, typeof(WinIOLib.ShutdownWinIoType));
-                ft1();
+                WinIOLib.ShutdownWinIoType shutdownWinIo = (WinIOLib.ShutdownWinIoType)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(WinIOLib.ShutdownWinIoType));
+                shutdownWinIo();
                 WinIOLib.FreeLibrary(WinIOLib._hMod);
                 _IsInit = false;
                 _hMod = IntPtr.Zero;
@@ -142,7 +142,7 @@ namespace VELTERO
             {
                 MessageBox.Show(ex.Message);
             }
-            return _GetPhyAddrType(phyAddr);
+            return _getPhyAddr(phyAddr);
         }
 
         private static byte[] _recvVals = new byte[4];
@@ -156,7 +156,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _getPhyAddr((IntPtr)addr);
                 _lastAddr = addr;
             }
 
@@ -165,7 +165,7 @@ namespace VELTERO
             _recvVals[2] = _pAddr[2];
             _recvVals[3] = _pAddr[3];
 
-            return BitConverter.ToUInt32(_recvVals, 0); ;
+            return BitConverter.ToUInt32(_recvVals, 0);
         }
 
 
@@ -178,7 +178,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _getPhyAddr((IntPtr)addr);
                 _lastAddr = addr;
             }
 
@@ -213,7 +213,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _getPhyAddr((IntPtr)addr);
                 _lastAddr = addr;
             }
 
@@ -228,7 +228,7 @@ namespace VELTERO
 
             if (_lastAddr != addr)
             {
-                _pAddr = _GetPhyAddrType((IntPtr)addr);
+                _pAddr = _getPhyAddr((IntPtr)addr);
                 _lastAddr = addr;
             }
 
