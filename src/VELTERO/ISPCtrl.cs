@@ -267,7 +267,7 @@ namespace VELTERO
         public static void ISP_WriteStatus(byte status)
         {
             ISP_WriteEnable();
-            if (Flash.BrandIndex == 1)
+            if (Flash.BrandIndex == (byte)MBrandNameType.SFB_MXIC)
             {
                 ISP_WriteStatus1(status);
                 ISP_MXIC_WriteStatus();
@@ -286,7 +286,7 @@ namespace VELTERO
         {
             InitFlashType();
             byte index = 0;
-            _currentDetect.BrandName = 5;
+            _currentDetect.BrandName = (byte)MBrandNameType.SFB_Max;
             _currentDetect.DeviceIndex = (byte)_lstFlashType.Count;
             _currentDetect.DeviceClass = 0xff;
 
@@ -307,7 +307,7 @@ namespace VELTERO
         {
             InitFlashType();
             byte index = 0;
-            _currentDetect.BrandName = 5;
+            _currentDetect.BrandName = (byte)MBrandNameType.SFB_Max;
             _currentDetect.DeviceIndex = (byte)_lstFlashType.Count;
             _currentDetect.DeviceClass = 0xff;
             for (index = 0; index < _lstFlashType.Count; index++)
@@ -328,7 +328,7 @@ namespace VELTERO
 
         private static byte FindGDFlashType(byte Command, byte brand_id, byte model_id, byte dev_id)
         {
-            _currentDetect.BrandName = 5;
+            _currentDetect.BrandName = (byte)MBrandNameType.SFB_Max;
             _currentDetect.DeviceIndex = (byte)_lstFlashType.Count;
             _currentDetect.DeviceClass = 0xff;
             byte index = 0;
@@ -449,7 +449,7 @@ namespace VELTERO
             i2c_Stop();
             ISP_EndCmd();
             FindFlashType(0xAB, b0, b1);
-            if (_currentDetect.BrandName == 5)
+            if (_currentDetect.BrandName == (byte)MBrandNameType.SFB_Max)
             {
                 i2c_Start();
                 i2c_SendByte(_ispWrAddr);
@@ -476,7 +476,7 @@ namespace VELTERO
                 i2c_Stop();
                 ISP_EndCmd();
 
-                if (b2 == 0x22)
+                if (b2 == _PM25LD020)
                 {
                     FindFlashType(0xAB, b0, b1);
                 }
@@ -490,7 +490,7 @@ namespace VELTERO
             i2c_SendByte(_ispWrAddr);
             i2c_SendByte(_wrCmd);
             //dummy 10 clocks after ad cmd
-            i2c_SendByte(0x90);
+            i2c_SendByte(cEON_READ_ID);
             i2c_SendByte(0x00);
             i2c_SendByte(0x00);
             i2c_SendByte(0x00);
@@ -514,7 +514,7 @@ namespace VELTERO
             i2c_Stop();
             ISP_EndCmd();
 
-            FindFlashType(0x90, b0, b1);
+            FindFlashType(cEON_READ_ID, b0, b1);
         }
 
         private static void SPI_ReadID_MXIC()
@@ -950,9 +950,9 @@ namespace VELTERO
                 cnt++;
             }
             //'sector alignment
-            if ((len & (4096 - 1)) > 0)
+            if ((len & (_sectorSize - 1)) > 0)
             {
-                len = ((len + 4096) & (0xffffff - (4096 - 1)));
+                len = ((len + _sectorSize) & (0xffffff - (_sectorSize - 1)));
 
             }
             //'init 
