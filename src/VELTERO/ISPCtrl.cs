@@ -128,7 +128,7 @@ namespace VELTERO
 
         private static UInt16 GetNumOfSector(int sizeK)
         {
-            return (UInt16)((sizeK) / 4);
+            return (UInt16)(sizeK / 4);
         }
 
         public static void InitFlashType()
@@ -386,8 +386,7 @@ namespace VELTERO
 
         private static byte i2c_ReceiveByte(bool IsAck)
         {
-            byte b = _i2cCtrl.I2C_RecvByte(IsAck);
-            return b;
+            return _i2cCtrl.I2C_RecvByte(IsAck);
         }
 
         private static void JEDEC_Standard_ReadID(byte[] ids)
@@ -417,7 +416,6 @@ namespace VELTERO
             ids[2] = i2c_ReceiveByte(false);
             i2c_Stop();
             ISP_EndCmd();
-            return;
         }
 
         private static void SPI_ReadID_SST_PMC()
@@ -537,10 +535,9 @@ namespace VELTERO
             //read manufacturer ID
             byte b0 = i2c_ReceiveByte(true);
 
-            byte b1;
             byte b2 = i2c_ReceiveByte(true);
             //read device ID without ack
-            b1 = i2c_ReceiveByte(false);
+            byte b1 = i2c_ReceiveByte(false);
             i2c_Stop();
             ISP_EndCmd();
             if (b0 == cGD_ManufactureID)
@@ -603,7 +600,7 @@ namespace VELTERO
                 b0 = i2c_ReceiveByte(true);
 
                 //dummy byte
-                byte b2 = i2c_ReceiveByte(true);
+                i2c_ReceiveByte(true);
                 //read device ID without ack
                 b1 = i2c_ReceiveByte(false);
                 i2c_Stop();
@@ -618,7 +615,7 @@ namespace VELTERO
             {
                 if (_currentDetect.DeviceClass != 0xff)
                 {
-                    return _lstFlashType[(int)_currentDetect.DeviceIndex];
+                    return _lstFlashType[_currentDetect.DeviceIndex];
                 }
                 else
                     return new FLASHTYPE();
